@@ -123,13 +123,13 @@ namespace IxriRa.Destek
         public bool Kabul { get; init; }
         public bool Kontrol { get; init; }
         public bool Dosya { get; init; }
-        public string Neden { get; init; }
+        public string? Neden { get; init; }
 
         /// <summary>
         /// Nothing here ties Kontrol or Dosya to Kabul, so a rejected reply can still carry true
         /// rights flags.
         /// </summary>
-        public YanitMsg(bool Kabul, bool Kontrol, bool Dosya, string Neden)
+        public YanitMsg(bool Kabul, bool Kontrol, bool Dosya, string? Neden = null)
         {
             this.Kabul = Kabul;
             this.Kontrol = Kontrol;
@@ -137,7 +137,7 @@ namespace IxriRa.Destek
             this.Neden = Neden;
         }
 
-        public void Deconstruct(out bool Kabul, out bool Kontrol, out bool Dosya, out string Neden)
+        public void Deconstruct(out bool Kabul, out bool Kontrol, out bool Dosya, out string? Neden)
         {
             Kabul = this.Kabul;
             Kontrol = this.Kontrol;
