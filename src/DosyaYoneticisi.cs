@@ -14,7 +14,7 @@ sealed class DosyaYoneticisi : Window
 {
     private readonly Baglanti baglanti;
     private readonly Bolme yerel, uzak;
-    private readonly TextBlock durum = T.Metin("Dosya seçip ortadaki düğmelerle gönderin ya da indirin. Klasöre girmek için çift tıklayın.", 12, brush: T.Soluk);
+    private readonly TextBlock durum = T.Metin("Dosya seçip ortadaki düğmelerle gönderin ya da indirin. Klasöre girmek için çift tıklayın.", 12, renk: T.Soluk);
     /// <summary>İndirme istenen hedef klasörler; yalnız bunlara gelen dosyalar bu pencereye ait sayılır.</summary>
     private readonly HashSet<string> bekleyenIndirmeler = new(StringComparer.OrdinalIgnoreCase);
 
@@ -117,7 +117,7 @@ sealed class DosyaYoneticisi : Window
         private readonly Action<string> ac;
         private readonly TextBox yolKutu = T.Giris("", 14);
         private readonly ListBox liste = new() { Background = T.Kutu, BorderBrush = T.Cizgi, Foreground = T.Yazi, SelectionMode = SelectionMode.Extended, FontSize = 13 };
-        private readonly TextBlock hata = T.Metin("", 12, brush: T.Sari);
+        private readonly TextBlock hata = T.Metin("", 12, renk: T.Sari);
         private DosyaOge[] ogeler = Array.Empty<DosyaOge>();
 
         public Bolme(string baslik, Action<string> ac)
@@ -125,7 +125,7 @@ sealed class DosyaYoneticisi : Window
             this.ac = ac;
             Background = T.Panel; BorderBrush = T.Cizgi; BorderThickness = new Thickness(1); CornerRadius = new CornerRadius(14); Padding = new Thickness(14);
             var panel = new DockPanel();
-            var onBaslik = T.Metin(baslik, 12, kalin: true, brush: T.Soluk);
+            var onBaslik = T.Metin(baslik, 12, kalin: true, renk: T.Soluk);
             onBaslik.Margin = new Thickness(0, 0, 0, 8);
             DockPanel.SetDock(onBaslik, Dock.Top);
             panel.Children.Add(onBaslik);
@@ -174,7 +174,7 @@ sealed class DosyaYoneticisi : Window
                 var satir = new DockPanel();
                 // Folders show a size only in the root listing, where Boyut is a drive's free
                 // space; shortcuts carry 0 and show nothing.
-                var ek = T.Metin(o.Klasor ? (Yol.Length == 0 && o.Boyut > 0 ? SohbetKutusu.Boyut(o.Boyut) + " boş" : "") : SohbetKutusu.Boyut(o.Boyut), 12, brush: T.Soluk);
+                var ek = T.Metin(o.Klasor ? (Yol.Length == 0 && o.Boyut > 0 ? SohbetKutusu.Boyut(o.Boyut) + " boş" : "") : SohbetKutusu.Boyut(o.Boyut), 12, renk: T.Soluk);
                 DockPanel.SetDock(ek, Dock.Right);
                 satir.Children.Add(ek);
                 // Kök listesinde kısayollar ve sürücüler tam yol olarak gelir; tanıdık adlarıyla gösterilir.

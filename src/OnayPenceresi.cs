@@ -33,12 +33,12 @@ internal sealed class OnayPenceresi : Window
         baslik.Children.Add(new Image { Source = T.Logo, Width = 44, Height = 44, Margin = new Thickness(0, 0, 12, 0) });
         StackPanel metinBaslik = new();
         metinBaslik.Children.Add(T.Metin("Bağlantı isteği", 18, true));
-        metinBaslik.Children.Add(T.Metin(ad + " · " + Profil.IdBicim(id), 13, color: T.Soluk));
+        metinBaslik.Children.Add(T.Metin(ad + " · " + Profil.IdBicim(id), 13, renk: T.Soluk));
         baslik.Children.Add(metinBaslik);
         govde.Children.Add(baslik);
 
         TextBlock aciklama = T.Metin("Bilgisayarınıza bağlanmak istiyor. İzin verirseniz ekranınızı görebilecek ve aşağıda seçtiğiniz işlemleri yapabilecek.",
-            14, color: T.Soluk);
+            14, renk: T.Soluk);
         aciklama.Margin = new Thickness(0, 16, 0, 14);
         govde.Children.Add(aciklama);
 
@@ -69,7 +69,7 @@ internal sealed class OnayPenceresi : Window
         dugmeler.Children.Add(kabul);
         govde.Children.Add(dugmeler);
 
-        sayac = T.Metin("", 12, color: T.Soluk);
+        sayac = T.Metin("", 12, renk: T.Soluk);
         sayac.HorizontalAlignment = HorizontalAlignment.Center;
         sayac.Margin = new Thickness(0, 12, 0, 0);
         govde.Children.Add(sayac);

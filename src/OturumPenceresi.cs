@@ -73,7 +73,7 @@ sealed class OturumPenceresi : Window
             Cursor = Cursors.Arrow,
         };
         bilgi = T.Metin("", 12, renk: T.Soluk);
-        sinir = T.Metin("", 11, guclu: true, renk: T.Sari);
+        sinir = T.Metin("", 11, kalin: true, renk: T.Sari);
 
         sohbet = new SohbetKutusu(e.Dosya) { Visibility = Visibility.Collapsed };
         pano = new PanoEsitleyici(PanoGonder) { Acik = e.Kontrol };
@@ -162,7 +162,7 @@ sealed class OturumPenceresi : Window
         var solUst = new StackPanel { Orientation = Orientation.Horizontal };
         solUst.Children.Add(T.Nokta(T.Yesil, 10) is var yesil ? (yesil, yesil.Margin = new Thickness(0, 0, 10, 0)).yesil : default!);
         var sol = new StackPanel();
-        sol.Children.Add(T.Metin(es.KarsiAd + "  ·  " + Profil.IdBicim(es.KarsiId), 14, guclu: true));
+        sol.Children.Add(T.Metin(es.KarsiAd + "  ·  " + Profil.IdBicim(es.KarsiId), 14, kalin: true));
         sol.Children.Add(bilgi);
         solUst.Children.Add(sol);
         sol.Children.Add(sinir);
@@ -474,7 +474,7 @@ sealed class OturumPenceresi : Window
     /// Runs once: from the Closed handler, from the time limit via Close, or from outside. bildir
     /// controls whether the other side is told the session ended.
     /// </summary>
-    public void Kapat(bool bildir, string? neden)
+    public void Kapat(bool bildir, string? neden = null)
     {
         if (kapandi) return;
         kapandi = true;
