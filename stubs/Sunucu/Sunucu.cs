@@ -1,5 +1,5 @@
 // STAND-IN for the IxriRa relay server, which is not part of this project and can't be had here.
-// It does what the client expects of it (../../../shared/PLAN.md, "Relay protocol"): TLS with a
+// It does what the client expects of it (README.md, "Stand-in relay server"): TLS with a
 // self-signed certificate for localhost made at start, a 9-digit number and a secret per client,
 // BaglanIste → GelenIstek, Yanit → Eslesti or Hata, CevrimiciSor → CevrimiciYanit, and while two
 // clients are paired every other frame is passed on unchanged.
