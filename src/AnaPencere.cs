@@ -17,6 +17,7 @@ internal sealed class AnaPencere : Window
     PaylasimOturumu? paylasim;
     OturumPenceresi? izleme;
     bool istekBekliyor;
+    bool onayAcik;
     string sifre;
     bool kapaniyor;
     // Açık oturumun başlangıcı ve karşı taraf bilgisi; oturum bitince
@@ -937,8 +938,8 @@ internal sealed class AnaPencere : Window
         var b = baglanti!;
 
         // Only one session at a time: an incoming request is refused while this side is sharing,
-        // watching or waiting for its own outgoing request to be answered.
-        if (paylasim is not null || izleme is not null || istekBekliyor)
+        // watching, waiting for its own outgoing request to be answered or showing an approval.
+        if (paylasim is not null || izleme is not null || istekBekliyor || onayAcik)
         {
             Reddet(b, "Karşı bilgisayar şu an başka bir bağlantıda.");
             return;
@@ -974,7 +975,9 @@ internal sealed class AnaPencere : Window
         // The approval dialog is given an owner only when this window is visible; in tray mode it
         // opens on its own.
         if (IsVisible) onay.Owner = this;
+        onayAcik = true;
         onay.ShowDialog();
+        onayAcik = false;
         // The one-time password is replaced as soon as a request is accepted, so the same password
         // cannot be used for a second connection.
         if (onay.Kabul) SifreYenile();

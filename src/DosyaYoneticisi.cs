@@ -70,12 +70,15 @@ sealed class DosyaYoneticisi : Window
         // files.
         if (string.IsNullOrEmpty(uzak.Yol)) { Bilgi("Sağda dosyanın gideceği klasörü açın.", T.Sari); return; }
         var tamam = 0;
+        // The folders are fixed when the upload starts, so browsing either pane meanwhile does not
+        // change where later files are read from or sent to.
+        var (kaynak, hedef) = (yerel.Yol, uzak.Yol);
         foreach (var ad in secili)
         {
             Bilgi($"{ad} gönderiliyor… ({tamam + 1}/{secili.Count})");
             // Files are sent one at a time on a worker thread so the window stays responsive; the
             // progress callback is ignored and only the success count is reported.
-            if (await Task.Run(() => DosyaAktarim.GonderAsync(baglanti, Path.Combine(yerel.Yol, ad), _ => { }, uzak.Yol)))
+            if (await Task.Run(() => DosyaAktarim.GonderAsync(baglanti, Path.Combine(kaynak, ad), _ => { }, hedef)))
                 tamam++;
         }
         Bilgi($"{tamam} / {secili.Count} dosya gönderildi.", tamam == secili.Count ? T.AcikYesil : T.Sari);

@@ -85,8 +85,11 @@ sealed class OturumPenceresi : Window
         // panel is shown or hidden, including from incoming messages.
         var yenile = System.ComponentModel.DependencyPropertyDescriptor
             .FromProperty(VisibilityProperty, typeof(UIElement));
-        yenile.AddValueChanged(sohbet, (_, _) => SagGuncelle());
-        yenile.AddValueChanged(gorusme, (_, _) => SagGuncelle());
+        EventHandler sagDegisti = (_, _) => SagGuncelle();
+        yenile.AddValueChanged(sohbet, sagDegisti);
+        yenile.AddValueChanged(gorusme, sagDegisti);
+        // The descriptor's table holds the handlers; removing them on close lets the window go.
+        Closed += (_, _) => { yenile.RemoveValueChanged(sohbet, sagDegisti); yenile.RemoveValueChanged(gorusme, sagDegisti); };
         gorusme.MedyaGeldi += () => gorusme.Visibility = Visibility.Visible;
         sohbet.MesajGonder += m => _ = baglanti.Gonder(Tip.Sohbet, Cerceve.Json(new SohbetMsg(m)));
         sohbet.DosyaGonderIste += DosyaSec;

@@ -252,9 +252,9 @@ internal sealed class Mikrofon : IDisposable
     /// </summary>
     public void Dispose()
     {
-        if (h == 0) return;
+        if (h == 0) { olay.Dispose(); return; }
         calisiyor = false;
-        is_?.Join(500);
+        is_?.Join();
         Wave.waveInReset(h);
         foreach (var t in tamponlar.Where(t => t != 0))
         {
@@ -263,6 +263,7 @@ internal sealed class Mikrofon : IDisposable
         }
         Wave.waveInClose(h);
         h = 0;
+        olay.Dispose();
     }
 }
 
@@ -315,7 +316,7 @@ internal sealed class Hoparlor : IDisposable
             // slots are busy the chunk is discarded.
             if (dolu[i] && (Marshal.ReadInt32(t, Wave.BayrakYeri) & Wave.Bitti) == 0) continue;
             var baslik = Marshal.PtrToStructure<Wave.Baslik>(t);
-            var boy = Math.Min(pcm.Length, (int)baslik.Uzunluk);
+            var boy = Math.Min(pcm.Length, SesBicim.ParcaOrnek * 2 * 2);
             Marshal.Copy(pcm, 0, baslik.Veri, boy);
             // Shrinks the length the driver plays to the real chunk size, so the tail of the
             // buffer is not played.
