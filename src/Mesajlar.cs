@@ -18,3 +18,12 @@ public record PanoMsg(string Metin);
 /// </summary>
 public record DosyaMsg(string Ad, long Boyut, int No, string? Hedef = null);
 public record DosyaOge(string Ad, bool Klasor, long Boyut, DateTime Degisti);
+
+/// <summary>Hedeften istenen dosya listesi.</summary>
+public record DosyaListeIsteMsg(string Yol);
+
+/// <summary>Sunan ekranina cizim; Temizle ile cizim temizlenir.</summary>
+public record CizimMsg(double[] Noktalar, string Renk, bool Temizle);
+
+/// <summary>Bir klasorun icerigi.</summary>
+public record DosyaListeMsg(string Yol, DosyaOge[] Ogeler, string? Hata);

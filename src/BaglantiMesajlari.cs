@@ -1,11 +1,3 @@
-using System.Security.Cryptography;
-using System.Net.Http;
-using System.Net.Sockets;
-using IxriRa.Destek;
-using System.Collections.Concurrent;
-using System.Windows;
-using System.Security.Principal;
-
 namespace IxriRa.Destek
 {
     /// <summary>
