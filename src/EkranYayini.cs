@@ -136,7 +136,7 @@ sealed class EkranYayini : IDisposable
         // length as int32, then the JPEG bytes.
         b.Write(w); b.Write(h); b.Write(karolar.Count);
         using var kodlayici = new EncoderParameters(1);
-        kodlayici.Param[0] = new EncoderParameter(Encoder.Quality, (long)kal);
+        kodlayici.Param[0] = new EncoderParameter(Encoder.Quality, kal);
         foreach (var k in karolar)
         {
             // The tile is converted to 24-bit before encoding, since the frame is held as

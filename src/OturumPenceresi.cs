@@ -163,7 +163,9 @@ sealed class OturumPenceresi : Window
     {
         var iki = new DockPanel { LastChildFill = false };
         var solUst = new StackPanel { Orientation = Orientation.Horizontal };
-        solUst.Children.Add(T.Nokta(T.Yesil, 10) is var yesil ? (yesil, yesil.Margin = new Thickness(0, 0, 10, 0)).yesil : default!);
+        var yesil = T.Nokta(T.Yesil, 10);
+        yesil.Margin = new Thickness(0, 0, 10, 0);
+        solUst.Children.Add(yesil);
         var sol = new StackPanel();
         sol.Children.Add(T.Metin(es.KarsiAd + "  ·  " + Profil.IdBicim(es.KarsiId), 14, kalin: true));
         sol.Children.Add(bilgi);
@@ -212,8 +214,8 @@ sealed class OturumPenceresi : Window
         var sohbetD = T.Ikincil("Sohbet");
         sohbetD.Click += (_, _) => sohbet.Visibility = sohbet.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
         var kes = T.Dugme("Bağlantıyı kes", T.Kirmizi, null);
-        foreach (UIElement e in new UIElement[] { goruntuD, tuslarD, kalemD, tam, kontrol, dosyaD, gorusmeD, sohbetD })
-        { ((FrameworkElement)e).Margin = new Thickness(0, 0, 8, 0); sag.Children.Add(e); }
+        foreach (var e in new[] { goruntuD, tuslarD, kalemD, tam, kontrol, dosyaD, gorusmeD, sohbetD })
+        { e.Margin = new Thickness(0, 0, 8, 0); sag.Children.Add(e); }
         kes.Margin = new Thickness(8, 0, 0, 0);
         kes.Click += (_, _) => Close();
         sag.Children.Add(kes);
