@@ -37,10 +37,10 @@ public static class Cerceve
         int boy = BinaryPrimitives.ReadInt32LittleEndian(bas);
         // The range check runs before allocating the buffer.
         if (boy < 1 || boy > EnFazla) throw new InvalidDataException("Geçersiz çerçeve boyu");
-        var tip = new byte[boy];
+        var cerceve = new byte[boy];
         // A stream that ends mid-frame also returns null.
-        if (!await TamOku(s, tip, ct)) return null;
-        return ((Tip)tip[0], tip[1..]);
+        if (!await TamOku(s, cerceve, ct)) return null;
+        return ((Tip)cerceve[0], cerceve[1..]);
     }
 
     static async Task<bool> TamOku(Stream s, byte[] b, CancellationToken ct)

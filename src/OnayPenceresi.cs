@@ -78,19 +78,19 @@ internal sealed class OnayPenceresi : Window
         reddet.Click += (_, _) => Close();
         kabul.Click += (_, _) => { Kabul = true; Close(); };
 
-        Sayacı_tazele();
+        SayaciTazele();
         saat.Tick += (_, _) =>
         {
             kalan--;
             if (kalan <= 0) { Close(); return; } // süre bitti → reddedildi sayılır
-            Sayacı_tazele();
+            SayaciTazele();
         };
         saat.Start();
         Closed += (_, _) => saat.Stop();
         Loaded += (_, _) => Activate();
     }
 
-    private void Sayacı_tazele()
+    private void SayaciTazele()
     {
         sayac.Text = $"{kalan} sn içinde yanıt verilmezse istek kendiliğinden reddedilir";
     }

@@ -38,28 +38,28 @@ internal static class T
     /// </summary>
     private static Color Renk(string h) => (Color)ColorConverter.ConvertFromString(h)!;
 
-    private static SolidColorBrush F(string h)
+    private static SolidColorBrush Firca(string h)
     {
         SolidColorBrush b = new(Renk(h));
         b.Freeze();
         return b;
     }
 
-    public static readonly SolidColorBrush Zemin = F("#0d0a1c");
-    public static readonly SolidColorBrush Ray = F("#0b0818");
-    public static readonly SolidColorBrush Panel = F("#16112b");
-    public static readonly SolidColorBrush Kutu = F("#120e24");
-    public static readonly SolidColorBrush Cizgi = F("#352a52");
-    public static readonly SolidColorBrush Cizgi2 = F("#4a2f6e");
-    public static readonly SolidColorBrush Yazi = F("#ece8f6");
-    public static readonly SolidColorBrush Soluk = F("#a99fc4");
-    public static readonly SolidColorBrush Yesil = F("#22c55e");
-    public static readonly SolidColorBrush AcikYesil = F("#86efac");
-    public static readonly SolidColorBrush Kirmizi = F("#dc2626");
-    public static readonly SolidColorBrush Sari = F("#fde68a");
-    public static readonly SolidColorBrush Mor = F("#a855f7");
-    public static readonly SolidColorBrush BenBalon = F("#6d28d9");
-    public static readonly SolidColorBrush OBalon = F("#2a1f45");
+    public static readonly SolidColorBrush Zemin = Firca("#0d0a1c");
+    public static readonly SolidColorBrush Ray = Firca("#0b0818");
+    public static readonly SolidColorBrush Panel = Firca("#16112b");
+    public static readonly SolidColorBrush Kutu = Firca("#120e24");
+    public static readonly SolidColorBrush Cizgi = Firca("#352a52");
+    public static readonly SolidColorBrush Cizgi2 = Firca("#4a2f6e");
+    public static readonly SolidColorBrush Yazi = Firca("#ece8f6");
+    public static readonly SolidColorBrush Soluk = Firca("#a99fc4");
+    public static readonly SolidColorBrush Yesil = Firca("#22c55e");
+    public static readonly SolidColorBrush AcikYesil = Firca("#86efac");
+    public static readonly SolidColorBrush Kirmizi = Firca("#dc2626");
+    public static readonly SolidColorBrush Sari = Firca("#fde68a");
+    public static readonly SolidColorBrush Mor = Firca("#a855f7");
+    public static readonly SolidColorBrush BenBalon = Firca("#6d28d9");
+    public static readonly SolidColorBrush OBalon = Firca("#2a1f45");
     /// <summary>Mor → pembe → turuncu ana gradyan.</summary>
     public static readonly LinearGradientBrush Marka = Gecis();
 
