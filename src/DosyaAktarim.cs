@@ -11,10 +11,10 @@ internal sealed class DosyaAktarim
 {
     private static int sayac;
 
-    /// <summary>Dosya indirildi; (geçici yol, ad, boyut, hedefId).</summary>
+    /// <summary>Dosya indirildi; (geçici yol, ad, boyut, hedef klasör).</summary>
     public event Action<string, string, long, string>? Geldi;
 
-    /// <summary>Dosyayı <paramref name="hedef"/> kimliğine gönderir.</summary>
+    /// <summary>Dosyayı gönderir; <paramref name="hedef"/> verilirse karşıda o klasöre konur.</summary>
     public static async Task<bool> GonderAsync(Baglanti b, string yol, Action<double> ilerleme, string? hedef = null)
     {
         // The counter is static and incremented atomically, so every send in the process gets a

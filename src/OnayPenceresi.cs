@@ -7,7 +7,7 @@ using System.Windows.Threading;
 namespace IxriRa.Destek;
 
 /// <summary>Destek isteği geldiğinde soran pencere — TeamViewer'daki gibi: izin ver / reddet.
-/// Beceri seçenekleri de burada sorulur; ne diyebileceğini yardım alan seçer.</summary>
+/// İzin seçenekleri de burada sorulur; karşı tarafın neler yapabileceğini yardım alan seçer.</summary>
 internal sealed class OnayPenceresi : Window
 {
     public bool Kabul { get; private set; }
