@@ -193,7 +193,7 @@ internal sealed class Mikrofon : IDisposable
     private readonly AutoResetEvent olay = new(false);
     private nint h;
     private volatile bool calisiyor;
-    private Thread? is_;
+    private Thread? isParcacigi;
 
     public event Action<byte[]>? Parca;
 
@@ -215,8 +215,8 @@ internal sealed class Mikrofon : IDisposable
         // Set before recording starts so the thread does not exit on its first check.
         calisiyor = true;
         Wave.waveInStart(h);
-        is_ = new Thread(Dongu) { IsBackground = true, Name = "Mikrofon" };
-        is_.Start();
+        isParcacigi = new Thread(Dongu) { IsBackground = true, Name = "Mikrofon" };
+        isParcacigi.Start();
         return true;
     }
 
@@ -254,7 +254,7 @@ internal sealed class Mikrofon : IDisposable
     {
         if (h == 0) { olay.Dispose(); return; }
         calisiyor = false;
-        is_?.Join();
+        isParcacigi?.Join();
         Wave.waveInReset(h);
         foreach (var t in tamponlar.Where(t => t != 0))
         {
